@@ -4,6 +4,11 @@ using UnityEngine;
 
 namespace MapVote;
 
+/// <summary>
+/// What the host can do for this client's vote. Ok, the default, means nothing stands in the way.
+/// </summary>
+internal enum HostSupport { Ok, Missing, SwitchedOff, Mismatch, NoReply }
+
 internal static class HostCheck
 {
     public static HostSupport Support { get; private set; }

@@ -57,8 +57,8 @@ internal sealed class Stats : MonoBehaviour
     /// <summary>The winner is only ever known on the host; that's the one who pings.</summary>
     internal static void Rolled(string? winner, VoteContext context, string? hostPick, IReadOnlyList<string> offered, IEnumerable<string> ballots)
     {
-        // A roll with no winner, or a Hidden vote, sends nothing.
-        if (winner != null && context != VoteContext.Hidden)
+        // A roll with no winner, or one where no voting surface is up, sends nothing.
+        if (winner != null && context != VoteContext.None)
             Send(StatsPayload.Vote(winner, context == VoteContext.Truck, hostPick, offered, ballots, VoteSession.PlayerCount));
     }
 

@@ -4,6 +4,10 @@ using System.Linq;
 
 namespace MapVote;
 
+/// How the ballots pick the next map: each one a ticket in a draw, or the most
+/// votes winning with a tie drawn between the tied maps.
+public enum VoteMode { Lottery, Majority }
+
 public static class VoteLogic
 {
     /// Ballot meaning "let the game pick one at random".

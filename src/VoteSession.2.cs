@@ -5,7 +5,3 @@ namespace MapVote;
 /// </summary>
 internal enum Phase { Closed, Open, Revealing, Locked }
 
-/// <summary>
-/// None hides the HUD and disables voting input.
-/// </summary>
-internal enum VoteContext { None, LobbyMenu, Truck }

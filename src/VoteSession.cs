@@ -383,7 +383,7 @@ internal static class VoteSession
     /// at once so the screen does not lag, then sent to the host.</summary>
     public static void Cast(string choice)
     {
-        if (Phase != Phase.Open || HostCheck.Support != HostSupport.Ours)
+        if (Phase != Phase.Open || HostCheck.Support != HostSupport.Ok)
         {
             return;
         }

@@ -124,7 +124,7 @@ internal sealed class VoteUi : MonoBehaviour
     {
         _seenRevision = VoteSession.Revision;
         if (VoteSession.Phase == Phase.Revealing && VoteSession.Winner != null && _reelFor != VoteSession.Winner)
-            StartReel(VoteSession.Winner, VoteLogic.Odds(VoteSession.Candidates, VoteSession.Votes.Values, VoteSession.PreviousLevel));
+            StartReel(VoteSession.Winner, VoteSession.Odds());
     }
 
     // ── Input ──────────────────────────────────────────────────────────────
@@ -219,7 +219,7 @@ internal sealed class VoteUi : MonoBehaviour
         // Only maps with positive odds fill the reel. If none have positive odds, every candidate
         // is eligible.
         var pool = candidates.Where(n => odds.TryGetValue(n, out var p) && p > 0f).ToList();
-        if (pool.Count == 0) pool = candidates;
+        if (pool.Count == 0) pool = candidates.ToList();
 
         const int cells = 34;
         // The winner sits four cells before the end, so filler cells still show to the right of it
