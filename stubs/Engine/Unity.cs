@@ -15,7 +15,8 @@ public class Object
 {
     internal bool Destroyed;
     internal bool KeepOnLoad;
-    public string name { get; set; } = "";
+    string _name = "";
+    public virtual string name { get => _name; set => _name = value; }
     public HideFlags hideFlags { get; set; }
 
     public static implicit operator bool(Object? o) => o is not null && !o.Destroyed;
@@ -105,6 +106,9 @@ public class Component : Object
     public GameObject gameObject { get; internal set; } = null!;
     public Transform transform => gameObject.transform;
     internal virtual bool NeedsRect => false;
+
+    /// <summary>As in Unity, a component's name is its object's.</summary>
+    public override string name { get => gameObject.name; set => gameObject.name = value; }
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
 
