@@ -357,6 +357,13 @@ internal static class VoteSession
             }
         }
 
+        // A player who left takes their ballot along: Broadcast drops it and resends the tally.
+        if (host && Phase == Phase.Open && PlayerCount != _lastPlayerCount)
+        {
+            Broadcast();
+        }
+        _lastPlayerCount = PlayerCount;
+
         if (HostCheck.Update(now, host))
         {
             Revision++;
@@ -376,6 +383,8 @@ internal static class VoteSession
     }
 
     private static bool _lastIsHost;
+
+    private static int _lastPlayerCount;
 
     private static VoteContext _lastContext;
 

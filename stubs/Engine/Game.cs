@@ -139,10 +139,11 @@ public sealed class MenuPageLobby : MonoBehaviour
 {
     public bool joiningPlayer;
 
-    /// <summary>The host's Start Game: the run's first level is picked and loaded.</summary>
+    /// <summary>The host's Start Game: the run's first level is picked and loaded. Only the host starts.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonStart()
     {
+        if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         var run = RunManager.instance;
         run.SetRunLevel();
         run.ChangeLevel(run.levelCurrent!);
@@ -155,9 +156,11 @@ public sealed class TruckScreenText : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChatMessageLobby() => Console.WriteLine("[Game] Truck screen: departing");
 
+    /// <summary>The host takes everyone to the next level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GotoNextLevel()
     {
+        if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         var run = RunManager.instance;
         run.levelsCompleted++;
         run.SetRunLevel();

@@ -29,9 +29,14 @@ public sealed class GameHost
     double _lastFrame;
     MenuPageLobby? _lobbyPage;
     TruckScreenText? _truckScreen;
+    readonly Dictionary<int, PlayerAvatar> _avatars = new();
+    int _levelSerial;
+    const string LevelKey = "Game.Level", LevelSerialKey = "Game.LevelSerial";
 
-    public GameHost(bool vanilla, string playerName = "Player")
+    /// <summary>With a port, the game joins the room of the stand-in server there.</summary>
+    public GameHost(bool vanilla, string playerName = "Player", int? joinPort = null)
     {
+        if (joinPort is { } port) PhotonNetwork.ConnectToRoom(port, playerName);
         var game = new GameObject("Game");
         Object.DontDestroyOnLoad(game);
         _run = game.AddComponent<RunManager>();
@@ -42,18 +47,59 @@ public sealed class GameHost
         TMP_Settings.defaultFontAsset = new TMP_FontAsset { name = "LiberationSans SDF" };
         LoadLevels(Path.Combine(AppContext.BaseDirectory, "levels.txt"));
 
-        var avatar = new GameObject("Player Avatar");
-        Object.DontDestroyOnLoad(avatar);
-        var player = avatar.AddComponent<PlayerAvatar>();
-        player.photonView = avatar.AddComponent<PhotonView>();
-        player.photonView.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
-        player.playerName = playerName;
-        player.isLocal = true;
-
         _run.LevelLoaded += BuildScene;
+        _run.LevelLoaded += PublishLevel;
         if (!vanilla) LoadPlugins(Path.Combine(AppContext.BaseDirectory, "plugins"));
         _run.ChangeLevel(_run.levelMainMenu);
         Frame();
+    }
+
+    // -- The room: players' avatars and the master's level --------------
+
+    /// <summary>An avatar for each player in the room, or for the one player offline.</summary>
+    void SyncAvatars()
+    {
+        var players = PhotonNetwork.CurrentRoom?.PlayerList ?? [PhotonNetwork.LocalPlayer];
+        foreach (var gone in _avatars.Keys.Where(a => players.All(p => p.ActorNumber != a)).ToList())
+        {
+            Object.Destroy(_avatars[gone].gameObject);
+            _avatars.Remove(gone);
+        }
+        foreach (var p in players.Where(p => !_avatars.ContainsKey(p.ActorNumber)))
+        {
+            var go = new GameObject("Player Avatar " + p.NickName);
+            Object.DontDestroyOnLoad(go);
+            var avatar = _avatars[p.ActorNumber] = go.AddComponent<PlayerAvatar>();
+            avatar.photonView = go.AddComponent<PhotonView>();
+            avatar.photonView.OwnerActorNr = p.ActorNumber;
+            avatar.playerName = p.NickName;
+            avatar.isLocal = p.ActorNumber == PhotonNetwork.LocalPlayer.ActorNumber;
+        }
+    }
+
+    /// <summary>The master's loads go through the room's properties, so every player, and one who joins later, follows.</summary>
+    void PublishLevel(Level level)
+    {
+        if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
+        _levelSerial = (PhotonNetwork.CurrentRoom!.CustomProperties[LevelSerialKey] as int? ?? 0) + 1;
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [LevelKey] = level.name, [LevelSerialKey] = _levelSerial });
+    }
+
+    void FollowMaster()
+    {
+        if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient) return;
+        var props = PhotonNetwork.CurrentRoom!.CustomProperties;
+        if (props[LevelSerialKey] is not int serial || serial == _levelSerial) return;
+        _levelSerial = serial;
+        var all = _run.levels.Concat([_run.levelMainMenu, _run.levelLobbyMenu, _run.levelLobby, _run.levelShop, _run.levelArena]);
+        if (all.FirstOrDefault(l => l.name == props[LevelKey] as string) is { } level) _run.ChangeLevel(level);
+    }
+
+    bool Hosting()
+    {
+        if (SemiFunc.IsMasterClientOrSingleplayer()) return true;
+        Console.WriteLine("[Game] Only the host takes the players there");
+        return false;
     }
 
     // -- The game's levels and scenes -----------------------------------
@@ -135,11 +181,15 @@ public sealed class GameHost
     public void Frame()
     {
         var now = _clock.Elapsed.TotalSeconds;
+        PhotonNetwork.DispatchIncomingCommands();
+        SyncAvatars();
+        FollowMaster();
         Engine.Loop.Step((float)(now - _lastFrame));
         _lastFrame = now;
     }
 
-    /// <summary>Frames run on; each command is taken between two of them. Ends on quit or the end of the input.</summary>
+    /// <summary>Frames run on; each command is taken between two of them. Ends on quit or the end of the input,
+    /// and then leaves the room.</summary>
     public void Run(TextReader input)
     {
         var lines = new BlockingCollection<string?>();
@@ -152,7 +202,11 @@ public sealed class GameHost
         {
             if (lines.TryTake(out var line, 15))
             {
-                if (line == null || !Execute(line)) return;
+                if (line == null || !Execute(line))
+                {
+                    PhotonNetwork.Disconnect();
+                    return;
+                }
             }
             Frame();
         }
@@ -170,6 +224,8 @@ public sealed class GameHost
         switch (verb)
         {
             case "quit": return false;
+            case "lobby" or "start" or "truck" or "depart" or "mainmenu" when !Hosting():
+                break;
             case "lobby":
                 _run.ResetProgress();
                 _run.ChangeLevel(_run.levelLobbyMenu);

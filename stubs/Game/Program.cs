@@ -1,6 +1,6 @@
-// The stand-in game's start: `dotnet run --project stubs/Game [-- --vanilla]`, commands on standard input.
+// The stand-in game's start: `dotnet run --project stubs/Game [-- --vanilla] [--serve PORT | --join PORT --name NAME]`,
+// commands on standard input.
 using System;
-using System.Linq;
 
 namespace Game;
 
@@ -8,7 +8,14 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        var game = new GameHost(vanilla: args.Contains("--vanilla"));
+        string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        if (Option("--serve") is { } serve)
+        {
+            Server.Serve(int.Parse(serve));
+            return 0;
+        }
+        var join = Option("--join");
+        var game = new GameHost(Array.IndexOf(args, "--vanilla") >= 0, Option("--name") ?? "Player", join is null ? null : int.Parse(join));
         game.Run(Console.In);
         return 0;
     }
