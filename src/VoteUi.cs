@@ -57,6 +57,8 @@ internal sealed class VoteUi : MonoBehaviour
     private VoteContext _context;
     private VoteContext _lastContext;
     private float _fontRetry;
+    /// <summary>Set on arriving in the truck with ShowVoteOnArrival on, until the prompt has opened.</summary>
+    private bool _promptPending;
 
     private const float CellWidth = 340f;
     private const float SpinSeconds = 3.3f;
@@ -87,6 +89,9 @@ internal sealed class VoteUi : MonoBehaviour
         _context = VoteSession.Context;
         if (_context != _lastContext) OnContextChanged();
         if (VoteSession.Revision != _seenRevision) OnStateChanged();
+        // OpenTruckPage refuses while another menu page is in front, so the prompt waits for a
+        // frame that lets it open.
+        if (_promptPending && NativeBoard.OpenTruckPage(prompt: true)) _promptPending = false;
 
         HandleInput();
 
@@ -117,6 +122,8 @@ internal sealed class VoteUi : MonoBehaviour
         _reelStart = -999f;
         // Forces the current state to be re-evaluated under the new context.
         _seenRevision = -1;
+        // Each arrival in the truck opens the vote by itself once, if the player wants it.
+        _promptPending = _context == VoteContext.Truck && Plugin.ShowVoteOnArrival.Value;
         if (_context != VoteContext.Truck) NativeBoard.CloseTruckPage();
     }
 

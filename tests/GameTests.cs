@@ -46,7 +46,7 @@ public class GameTests(GameFixture game)
 {
     /// <summary>Back to the main menu with every setting at its default, then a new run's lobby.</summary>
     const string Fresh = "mainmenu; set Voting.MapsPerVote All; set Voting.VoteMode Lottery; set Voting.RecentMapsToSkip 1; set Voting.ExcludedMaps; " +
-        "set Voting.VoteInLobbyMenu true; set Voting.VoteInTruck true; set Privacy.ShareAnonymousStats true; lobby; ";
+        "set Voting.VoteInLobbyMenu true; set Voting.VoteInTruck true; set Voting.ShowVoteOnArrival true; set Privacy.ShareAnonymousStats true; lobby; ";
 
     /// <summary>The lines after the last `screen` command.</summary>
     static string[] LastScreen(string output) =>
@@ -85,7 +85,7 @@ public class GameTests(GameFixture game)
     [Fact]
     public void TruckVoteOpensWithTheKeyAndLeavesAfterTheReveal()
     {
-        var output = game.Play(Fresh + "set Voting.VoteInLobbyMenu false; start; truck; set Voting.VoteInLobbyMenu true; key M; screen; click dead; key M; wait 0.5; screen");
+        var output = game.Play(Fresh + "set Voting.ShowVoteOnArrival false; set Voting.VoteInLobbyMenu false; start; truck; set Voting.VoteInLobbyMenu true; key M; screen; click dead; key M; wait 0.5; screen");
         Assert.Contains("[Screen] Menu page: Menu Page MAP VOTE", output);
         var chip = LastScreen(output);
         Assert.Contains("[Screen] No menu page", chip);
@@ -187,7 +187,7 @@ public class GameTests(GameFixture game)
         Assert.DoesNotContain(LastScreen(output), l => l.Contains("MAP VOTE"));
         Assert.DoesNotContain("Vote closed", output);
         Assert.NotEqual("Level - Lobby Menu", Loaded(output));
-        output = game.Play("set Voting.VoteInLobbyMenu true; truck; key M; click headman; set Voting.VoteInTruck false; screen; depart");
+        output = game.Play("set Voting.VoteInLobbyMenu true; truck; click headman; set Voting.VoteInTruck false; screen; depart");
         Assert.Contains("[Screen] No menu page", LastScreen(output));
         Assert.DoesNotContain("Vote closed", output);
         Assert.DoesNotContain("Level - Lobby", Loaded(output));
@@ -210,10 +210,26 @@ public class GameTests(GameFixture game)
     public void MainMenuDropsTheVoteAndThePlayedMaps()
     {
         var output = game.Play(Fresh + "set Voting.RecentMapsToSkip 3; set Voting.VoteInLobbyMenu false; set Voting.VoteInTruck false; start; truck; depart; " +
-            "set Voting.VoteInLobbyMenu true; set Voting.VoteInTruck true; truck; key M; click headman; mainmenu; truck; key M; screen");
+            "set Voting.VoteInLobbyMenu true; set Voting.VoteInTruck true; truck; click headman; mainmenu; truck; screen");
         var before = output[..output.LastIndexOf("> mainmenu", StringComparison.Ordinal)];
         Assert.Contains("Random draws skip recent maps", before);
         Assert.DoesNotContain("Random draws skip recent maps", output[before.Length..]);
         Assert.Contains("  0/1 VOTED   ROLLS ON DEPARTURE", LastScreen(output));
+    }
+
+    [Fact]
+    public void TruckVoteOpensOnArrivalUntilSkippedOrVoted()
+    {
+        var output = game.Play(Fresh + "set Voting.VoteInLobbyMenu false; start; truck; screen");
+        Assert.Contains("[Screen] Menu page: Menu Page MAP VOTE", output);
+        Assert.Contains("  SKIP", LastScreen(output));
+        Assert.Contains("[Screen] No menu page", LastScreen(game.Play("click skip; screen")));
+        output = game.Play("depart; wait 5; truck; screen; click frost; screen");
+        Assert.Contains("  SKIP", LastScreen(output[..output.LastIndexOf("> click", StringComparison.Ordinal)]));
+        Assert.Contains("[Screen] No menu page", LastScreen(output));
+        output = game.Play("set Voting.ShowVoteOnArrival false; depart; wait 5; truck; screen; key M; screen");
+        Assert.Contains("[Screen] No menu page", LastScreen(output[..output.LastIndexOf("> key M", StringComparison.Ordinal)]));
+        Assert.Contains("[Screen] Menu page: Menu Page MAP VOTE", LastScreen(output));
+        Assert.DoesNotContain("  SKIP", LastScreen(output));
     }
 }

@@ -99,7 +99,7 @@ public class RoomTests
         using var host = GameProcess.Join(port, "Host");
         using var client = GameProcess.Join(port, "Cli");
         host.Send("lobby");
-        client.WaitFor("Loading level Level - Lobby Menu");
+        client.ScreenShows("  0/2 VOTED   ROLLS WHEN THE HOST STARTS");
         client.Send("click headman");
         host.ScreenShows("  H  HEADMAN MANOR  CLI  1  100%", "  1/2 VOTED   ROLLS WHEN THE HOST STARTS", "  SHIFT-CLICK TO PICK FOR EVERYONE");
         client.ScreenShows("  H  HEADMAN MANOR  CLI  1  100%   [amber]");
@@ -110,22 +110,20 @@ public class RoomTests
         client.WaitFor("Loading level Level - Manor");
 
         host.Send("truck");
-        client.WaitFor("Loading level Level - Lobby");
-        client.Send("key M; click frost");
-        host.ScreenShows("  1/2 VOTED");
+        client.ScreenShows("  0/2 VOTED   ROLLS ON DEPARTURE");
+        client.Send("click frost");
+        host.ScreenShows("  1/2 VOTED   ROLLS ON DEPARTURE");
         // A player who joins mid-vote asks for it and gets it.
         using var late = GameProcess.Join(port, "Late");
-        late.WaitFor("Loading level Level - Lobby");
-        late.Send("key M");
         late.ScreenShows("  F  FROST STATION  CLI  1  100%", "  1/3 VOTED   ROLLS ON DEPARTURE");
         // A client who quits takes its ballot along; the host who quits hands the vote on.
         client.Quit();
         late.ScreenShows("  0/2 VOTED   ROLLS ON DEPARTURE");
         late.Send("click rust");
-        host.ScreenShows("  1/2 VOTED");
+        host.ScreenShows("  1/2 VOTED   ROLLS ON DEPARTURE");
         host.Quit();
         server.WaitFor("Late is the master client now");
-        late.ScreenShows("  RUST HARBOR  LATE  1  100%   [amber]", "  1/1 VOTED   ROLLS ON DEPARTURE");
+        late.ScreenShows("  YOU PICKED RUST HARBOR", "  1/1 VOTED");
         late.Send("depart");
         late.WaitFor("Loading voted map Level - Harbor");
         // Only the host pings the stats.
@@ -141,7 +139,8 @@ public class RoomTests
         using var one = GameProcess.Join(port, "One");
         using var two = GameProcess.Join(port, "Two");
         host.Send("lobby");
-        two.WaitFor("Loading level Level - Lobby Menu");
+        one.ScreenShows("  0/3 VOTED   ROLLS WHEN THE HOST STARTS");
+        two.ScreenShows("  0/3 VOTED   ROLLS WHEN THE HOST STARTS");
         host.Send("click headman");
         one.Send("click headman");
         two.Send("click wizard");
