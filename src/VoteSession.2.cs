@@ -4,4 +4,3 @@ namespace MapVote;
 /// Revealing is the only phase that starts the reel and withholds RevealedWinner.
 /// </summary>
 internal enum Phase { Closed, Open, Revealing, Locked }
-

@@ -49,7 +49,6 @@ namespace Controls
                 : key is >= Key.Numpad0 and <= Key.Numpad9 ? "Num " + (key - Key.Numpad0)
                 : key.ToString();
 
-        public Key keyCode { get; internal set; }
         public string displayName { get; }
     }
 
@@ -66,7 +65,7 @@ public sealed class Keyboard
     public static Keyboard? current { get; set; } = new();
 
     public Controls.KeyControl this[Key key] =>
-        _keys.TryGetValue(key, out var k) ? k : _keys[key] = new Controls.KeyControl(key) { keyCode = key };
+        _keys.TryGetValue(key, out var k) ? k : _keys[key] = new Controls.KeyControl(key);
 
     public Controls.ButtonControl shiftKey => new Controls.EitherControl(this[Key.LeftShift], this[Key.RightShift]);
 }

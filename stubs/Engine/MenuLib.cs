@@ -28,7 +28,7 @@ namespace MenuLib
             page.menuPageIndex = MenuPageIndex.Popup;
             var popup = go.AddComponent<REPOPopupPage>();
             popup.menuPage = page;
-            popup.headerTMP = MenuButton.NewLabel("Header", go.transform, headerText);
+            MenuButton.NewLabel("Header", go.transform, headerText);
             popup.maskRectTransform = (RectTransform)new GameObject("Mask", typeof(RectTransform)).transform;
             popup.maskRectTransform.SetParent(go.transform, false);
             popup.maskRectTransform.sizeDelta = new Vector2(presetSide == REPOPopupPage.PresetSide.Left ? 280f : 300f, 340f);
@@ -98,7 +98,6 @@ namespace MenuLib.MonoBehaviors
         public enum PresetSide { Left, Right }
 
         public MenuPage menuPage = null!;
-        public TextMeshProUGUI headerTMP = null!;
         public RectTransform maskRectTransform = null!;
         public REPOScrollView scrollView = null!;
 

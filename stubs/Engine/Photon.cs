@@ -34,7 +34,6 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new() { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new() { Reliability = false };
     }
 }
 

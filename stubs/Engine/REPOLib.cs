@@ -17,7 +17,6 @@ public static class NetworkingEvents
 {
     public static readonly RaiseEventOptions RaiseMasterClient = new() { Receivers = ReceiverGroup.MasterClient };
     public static readonly RaiseEventOptions RaiseOthers = new() { Receivers = ReceiverGroup.Others };
-    public static readonly RaiseEventOptions RaiseAll = new() { Receivers = ReceiverGroup.All };
 }
 
 /// <summary>Each event takes the next code, so every player that registers the same events in the same order agrees.</summary>
