@@ -92,12 +92,18 @@ sealed class GameProcess : IDisposable
 [Collection("Game")]
 public class RoomTests
 {
-    [Fact]
-    public void HostAndClientsVoteThroughTheRoom()
+    /// <summary>A room with its server, a host and one client, for the play given.</summary>
+    static void InRoom(string hostExtra, Action<int, GameProcess, GameProcess, GameProcess> play)
     {
         using var server = GameProcess.Serve(out var port);
-        using var host = GameProcess.Join(port, "Host");
+        using var host = GameProcess.Join(port, "Host", hostExtra);
         using var client = GameProcess.Join(port, "Cli");
+        play(port, server, host, client);
+    }
+
+    [Fact]
+    public void HostAndClientsVoteThroughTheRoom() => InRoom("", (port, server, host, client) =>
+    {
         host.Send("lobby");
         client.ScreenShows("  0/2 VOTED   ROLLS WHEN THE HOST STARTS");
         client.Send("click headman");
@@ -129,7 +135,7 @@ public class RoomTests
         // Only the host pings the stats.
         Assert.Contains("Anonymous stats", host.All);
         Assert.DoesNotContain("Anonymous stats", client.All);
-    }
+    });
 
     [Fact]
     public void ModesCountThreeVoters()
@@ -157,19 +163,15 @@ public class RoomTests
     [Fact]
     public void ClientBoardNamesWhatIsWrongWithTheHost()
     {
-        using (var server = GameProcess.Serve(out var port))
-        using (var host = GameProcess.Join(port, "Host", "--vanilla"))
-        using (var client = GameProcess.Join(port, "Cli"))
+        InRoom("--vanilla", (_, _, host, client) =>
         {
             host.Send("lobby");
             client.WaitFor("Loading level Level - Lobby Menu");
             client.ScreenShows("  HOST DOESN'T HAVE MAPVOTE++", "  NEXT MAP IS RANDOM");
             client.Send("key R");
             client.WaitFor("[Sound] Dud click");
-        }
-        using (var server = GameProcess.Serve(out var port))
-        using (var host = GameProcess.Join(port, "Host"))
-        using (var client = GameProcess.Join(port, "Cli"))
+        });
+        InRoom("", (port, _, host, client) =>
         {
             host.Send("lobby; set Voting.VoteInLobbyMenu false");
             client.WaitFor("Loading level Level - Lobby Menu");
@@ -182,6 +184,6 @@ public class RoomTests
             client.ScreenShows("  HOST HAS V9.9.9, YOU HAVE V1.3.0", "  MATCH VERSIONS TO VOTE");
             client.Send("key R");
             client.WaitFor("[Sound] Dud click");
-        }
+        });
     }
 }

@@ -32,9 +32,6 @@ public static class Loop
         EndFrame();
     }
 
-    /// <summary>Every live root object, in creation order.</summary>
-    public static IEnumerable<GameObject> Roots => Objects.Where(o => o && o.transform.parent is null).ToList();
-
     static void EndFrame()
     {
         while (Doomed.Count > 0)

@@ -217,6 +217,7 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; internal set; } = new(1, "Player");
         public static Room? CurrentRoom => Connection is { Closed: false } c ? c.Room : null;
         public static bool InRoom => CurrentRoom is not null;
+        public static bool IsMasterClient => !InRoom || CurrentRoom!.MasterClientId == LocalPlayer.ActorNumber;
         internal static RoomConnection? Connection;
 
         /// <summary>Joins the stand-in server's room on this machine's loopback.</summary>
@@ -234,7 +235,6 @@ namespace Photon.Pun
 
         /// <summary>Once a frame, as PUN's handler does: the room's changes and the events that arrived.</summary>
         public static void DispatchIncomingCommands() => Connection?.Dispatch(Receive);
-        public static bool IsMasterClient => !InRoom || CurrentRoom!.MasterClientId == LocalPlayer.ActorNumber;
 
         /// <summary>Events as they arrive, with the sender's actor number.</summary>
         public static event Action<EventData>? EventReceived;

@@ -62,7 +62,6 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public bool activeSelf => _active;
     public bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-    public GameObject gameObject => this;
 
     public void SetActive(bool value) => _active = value;
 
