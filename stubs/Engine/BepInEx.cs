@@ -109,11 +109,16 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; } = description;
         public abstract object BoxedValue { get; set; }
 
-        /// <summary>Reads the value as the config file writes it: enums by name, numbers in the invariant culture.</summary>
+        /// <summary>Reads the value as the config file writes it: enums by name, numbers in the invariant culture.
+        /// A value that doesn't parse is ignored with a warning, and the setting keeps its value.</summary>
         public void SetSerializedValue(string value)
         {
             var type = BoxedValue.GetType();
-            BoxedValue = type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            try { BoxedValue = type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type, CultureInfo.InvariantCulture); }
+            catch (Exception e) when (e is ArgumentException or FormatException or OverflowException)
+            {
+                new ManualLogSource("BepInEx").LogWarning($"Config value of setting \"{Section}.{Key}\" could not be parsed and will be ignored: \"{value}\"");
+            }
         }
     }
 
