@@ -455,8 +455,8 @@ internal static class VoteSession
     private static void OnState(EventData e)
     {
         // Fewer than five entries is not a state message at all. From s[5] on, each entry is
-        // optional and defaults when absent.
-        if (IsHost || e.CustomData is not object[] s || s.Length < 5)
+        // optional and defaults when absent. Only the master client speaks for the host.
+        if (IsHost || e.Sender != PhotonNetwork.CurrentRoom?.MasterClientId || e.CustomData is not object[] s || s.Length < 5)
         {
             return;
         }
@@ -504,6 +504,11 @@ internal static class VoteSession
             }
         }
         Revision++;
+        // Only the host's state goes out; a client that closes its own copy tells no one.
+        if (!IsHost)
+        {
+            return;
+        }
         // The order is the wire protocol. Indices must match OnState, and a new entry can only go
         // on the end. Null strings go out as "", and OnState reads "" back as null.
         object[] s = new object[10]

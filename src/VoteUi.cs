@@ -13,7 +13,7 @@ internal sealed class VoteUi : MonoBehaviour
     public static VoteUi? Instance { get; private set; }
 
     /// <summary>The winner, withheld while the reel is still spinning, so the local chest prop can echo the on-screen result.</summary>
-    public string? RevealedWinner => VoteSession.Phase != Phase.Revealing || _landed && _reelFor == VoteSession.Winner
+    public string? RevealedWinner => VoteSession.Phase != Phase.Revealing || Time.unscaledTime - _reelStart >= SpinSeconds && _reelFor == VoteSession.Winner
         ? VoteSession.Winner
         : null;
 
