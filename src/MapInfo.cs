@@ -18,7 +18,7 @@ internal sealed class MapInfo
     {
         if (string.IsNullOrEmpty(levelName)) return "";
         var key = levelName;
-        if (key == "__random__") return "RANDOM";
+        if (key == VoteLogic.RandomChoice) return "RANDOM";
         // Pool levels go through the Level cache; other names are stripped once and memoised.
         return VoteSession.TryGetPoolLevel(key, out var level) ? Get(level, key).Name
             : Stripped.TryGetValue(key, out var name) ? name : Stripped[key] = Strip(key);

@@ -183,13 +183,13 @@ internal sealed class NativeBoard : MonoBehaviour
 
     // -- Rows ---------------------------------------------------------
 
-    // No level is named "__random__", so the sentinel never meets one.
+    // No level is named VoteLogic.RandomChoice, so the sentinel never meets one.
     static List<(string choice, Level level)> Options() =>
         VoteSession.Candidates
             .Select(name => VoteSession.Pool.FirstOrDefault(l => l.name == name))
             .Where(l => l)
             .Select(l => (l.name, (Level)l))
-            .Prepend(("__random__", (Level)null))
+            .Prepend((VoteLogic.RandomChoice, (Level)null))
             .ToList();
 
     /// Catches everything that changes which names the list holds: the roll, the
@@ -506,7 +506,7 @@ internal sealed class NativeBoard : MonoBehaviour
                 $"<color=#{Ui.HexOf(Ui.PlayerColor(a))}>{VoteSession.PlayerName(a).ToUpperInvariant()}</color>"));
             // The table names every map that could be drawn, so a row with no ballot on
             // it is not one the roll can take: it was drawn out under the rule.
-            row.Odds.text = odds != null && row.Choice != "__random__" && odds.TryGetValue(row.Choice, out float chance) ? Percent(chance) : "";
+            row.Odds.text = odds != null && row.Choice != VoteLogic.RandomChoice && odds.TryGetValue(row.Choice, out float chance) ? Percent(chance) : "";
         }
     }
 

@@ -20,7 +20,7 @@ internal static class StatsPayload
     /// <summary>
     /// Ballots for Random are counted under this key.
     /// </summary>
-    private const string RandomCode = "__random__";
+    private const string RandomCode = VoteLogic.RandomChoice;
 
     /// <summary>The outcome of a vote: what was offered, what was won, and how. Offers count the ballots per offered map.</summary>
     public static Dictionary<string, object> Vote(string winner, bool truck, string? hostPick, IEnumerable<string> offered, IEnumerable<string> ballots, int players)

@@ -27,12 +27,12 @@ internal static class VoteSession
     /// <summary>The level to load. Set during the reveal.</summary>
     public static string Winner { get; private set; }
 
-    /// <summary>What the host picked, or <c>null</c>. <c>"__random__"</c> or a map. Broadcast, so a late
+    /// <summary>What the host picked, or <c>null</c>. <see cref="VoteLogic.RandomChoice"/> or a map. Broadcast, so a late
     /// joiner sees it.</summary>
     public static string HostPick { get; private set; }
 
     /// <summary>True when the host ruled: the winner of the run is not the winner of a vote.</summary>
-    public static bool HostPickedMap => HostPick != null && HostPick != "__random__";
+    public static bool HostPickedMap => HostPick != null && HostPick != VoteLogic.RandomChoice;
 
     /// <summary>Bumps when anything the screen draws has changed, so the screen can repaint.</summary>
     public static int Revision { get; private set; }
@@ -437,7 +437,7 @@ internal static class VoteSession
         {
             Votes.Remove(e.Sender);
         }
-        else if (choice == "__random__" || Candidates.Contains(choice))
+        else if (choice == VoteLogic.RandomChoice || Candidates.Contains(choice))
         {
             // Keyed by sender, so each player has one ballot and a new one replaces the old.
             Votes[e.Sender] = choice;
@@ -571,7 +571,7 @@ internal static class VoteSession
         }
         Draw();
         // A map that left the paper takes its ballots with it. Random ballots always stay.
-        foreach (int actor in Votes.Where(v => v.Value != "__random__" && !_candidates.Contains(v.Value)).Select(v => v.Key).ToList())
+        foreach (int actor in Votes.Where(v => v.Value != VoteLogic.RandomChoice && !_candidates.Contains(v.Value)).Select(v => v.Key).ToList())
         {
             Votes.Remove(actor); // a map gone off the paper takes its ballot with it
         }
@@ -632,7 +632,7 @@ internal static class VoteSession
         }
         // Set before Reveal, which broadcasts it and hands it to Stats.
         HostPick = choice;
-        Reveal(next, choice == "__random__" ? "Host picked Random" : "Host picked the next map");
+        Reveal(next, choice == VoteLogic.RandomChoice ? "Host picked Random" : "Host picked the next map");
     }
 
     private static void Reveal(string winner, string how)
