@@ -95,7 +95,7 @@ internal sealed class NativeBoard : MonoBehaviour
         // The lobby block's own scroll bar, shown only when the rows outnumber the window.
         var bar = Ui.Image("ScrollBar", body, Ui.WithAlpha(Ui.Muted, 0.25f));
         bar.rectTransform.pivot = new Vector2(0, 1);
-        bar.rectTransform.localPosition = new Vector2(LobbyWidth - 6.5f, -62);
+        bar.rectTransform.localPosition = new Vector2(LobbyWidth - 6.5f, -LobbyHeader);
         var thumb = Ui.Image("Handle", bar.rectTransform, Ui.WithAlpha(Ui.Amber, 0.8f));
         thumb.rectTransform.pivot = new Vector2(0, 1);
         bar.gameObject.SetActive(false);
@@ -371,7 +371,7 @@ internal sealed class NativeBoard : MonoBehaviour
             var rect = _rows[i].Rect;
             if (rect.gameObject.activeSelf != shown) rect.gameObject.SetActive(shown);
             if (shown)
-                rect.localPosition = new Vector2(Pad, -62 - (i - _first + 1) * _pitch);
+                rect.localPosition = new Vector2(Pad, -LobbyHeader - (i - _first + 1) * _pitch);
         }
 
         bool scrolling = _rows.Count > _shown;

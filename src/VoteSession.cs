@@ -168,9 +168,9 @@ internal static class VoteSession
         // [A,B,C] and B loads, giving [B,A,C].
         Played.Remove(name);
         Played.Insert(0, name);
-        if (Played.Count > 10)
+        if (Played.Count > Plugin.MaxRecentMaps)
         {
-            Played.RemoveRange(10, Played.Count - 10);
+            Played.RemoveRange(Plugin.MaxRecentMaps, Played.Count - Plugin.MaxRecentMaps);
         }
     }
 

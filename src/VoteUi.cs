@@ -219,7 +219,7 @@ internal sealed class VoteUi : MonoBehaviour
         // example, 3 s left gives a start 1.6 s in the past, so the spin has already advanced. If
         // more than 4.6 s is left, the start lies in the future and the reel holds at cell 0 until
         // then.
-        _reelStart = Time.unscaledTime - (remaining >= 0f ? 4.6f - remaining : 0f);
+        _reelStart = Time.unscaledTime - (remaining >= 0f ? VoteSession.RevealSeconds - remaining : 0f);
         if (_context == VoteContext.Truck) NativeBoard.CloseTruckPage();
 
         var candidates = VoteSession.Candidates;
@@ -353,7 +353,7 @@ internal sealed class VoteUi : MonoBehaviour
         _canvas.sortingOrder = 900;
         var scaler = go.AddComponent<CanvasScaler>();
         scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1920f, WindowWidth);
+        scaler.referenceResolution = new Vector2(1920f, 1080f);
         scaler.matchWidthOrHeight = 1f;
         _root = (RectTransform)go.transform;
 
