@@ -82,15 +82,15 @@ internal static class HostCheck
         var props = room.CustomProperties;
         // Properties count as the host's only if they name the current master client, so ones left
         // by an earlier master are ignored.
-        var actor = Get(props, HostKey) is int host && host == room.MasterClientId;
-        HostVersion = actor ? Get(props, VersionKey) as string : null;
+        var fromHost = Get(props, HostKey) is int host && host == room.MasterClientId;
+        HostVersion = fromHost ? Get(props, VersionKey) as string : null;
         // Stays false until Asked has run, then turns true once more than 8 seconds have passed.
-        var waiting = _askedAt >= 0f && Time.unscaledTime - _askedAt > ReplySeconds;
+        var waitOver = _askedAt >= 0f && Time.unscaledTime - _askedAt > ReplySeconds;
 
         // Absent host properties read as Missing only during a vote, with no reply heard and the
         // wait over.
-        if (!actor)
-            return context != VoteContext.None && !_heard && waiting ? HostSupport.Missing : HostSupport.Ok;
+        if (!fromHost)
+            return context != VoteContext.None && !_heard && waitOver ? HostSupport.Missing : HostSupport.Ok;
 
         // Different versions can agree: answer the rest and only refuse what they can't vote for.
         if (Get(props, ProtocolKey) is not int protocol || protocol != Protocol) return HostSupport.Mismatch;
@@ -106,7 +106,7 @@ internal static class HostCheck
         var flag = Get(props, context == VoteContext.Truck ? TruckKey : LobbyKey);
         // A missing or non-bool flag counts as switched off, and that outranks NoReply.
         return flag is not bool on || !on ? HostSupport.SwitchedOff :
-            !_heard && waiting ? HostSupport.NoReply : HostSupport.Ok;
+            !_heard && waitOver ? HostSupport.NoReply : HostSupport.Ok;
     }
 
     private static object? Get(ExitGames.Client.Photon.Hashtable props, string key) =>

@@ -285,10 +285,10 @@ internal sealed class NativeBoard : MonoBehaviour
         // At name size 18 on a 290 row: odds 27.7, count 21.6, so the count starts at 237.7 and
         // voters get 59.7 after the name half.
         float voteCell = width - oddsWidth - 3 - countWidth;
-        var updates = Label("Voters", row, nameSize * 0.62f, Ui.Muted,
+        var voters = Label("Voters", row, nameSize * 0.62f, Ui.Muted,
             new Vector2(nameWidth, 0), new Vector2(voteCell - 4 - nameWidth, pitch),
             TextAlignmentOptions.MidlineRight);
-        var output = Label("Count", row, nameSize, Ui.Text,
+        var count = Label("Count", row, nameSize, Ui.Text,
             new Vector2(voteCell, 0), new Vector2(countWidth, pitch), TextAlignmentOptions.MidlineRight);
         var odds = Label("Odds", row, oddsCell, Ui.Muted,
             new Vector2(width - oddsWidth, 0), new Vector2(oddsWidth, pitch),
@@ -297,7 +297,7 @@ internal sealed class NativeBoard : MonoBehaviour
         _rows.Add(new Row
         {
             Choice = choice, Rect = row, Button = button,
-            Voters = updates, Count = output, Odds = odds,
+            Voters = voters, Count = count, Odds = odds,
         });
         return row;
     }
@@ -465,7 +465,7 @@ internal sealed class NativeBoard : MonoBehaviour
         var winner = VoteUi.Instance ? VoteUi.Instance.RevealedWinner : VoteSession.Winner;
         var mine = VoteSession.MyVote;
 
-        _status.text = blocked?.Item1 ?? Status(phase, winner);
+        _status.text = blocked?.Line1 ?? Status(phase, winner);
         // The shift-click hint shows only to the host of a multiplayer game while a vote can be
         // cast.
         _hostHint.text = canVote && VoteSession.IsHost && SemiFunc.IsMultiplayer() ? HostHint : "";
@@ -490,7 +490,7 @@ internal sealed class NativeBoard : MonoBehaviour
         // The text columns below depend only on session data, so they wait for a new revision.
         if (!synced) return;
         _seenRevision = VoteSession.Revision;
-        string hint = blocked?.Item2 ?? (VoteSession.Shortlisted
+        string hint = blocked?.Line2 ?? (VoteSession.Shortlisted
             ? $"{VoteSession.Candidates.Count} OF {VoteSession.MapsAllowed} MAPS, DRAWN AT RANDOM" : "");
         _hint.text = hint;
         if (_hintElement) _hintElement.visibility = hint.Length > 0;

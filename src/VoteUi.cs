@@ -318,21 +318,21 @@ internal sealed class VoteUi : MonoBehaviour
 
         for (int i = 0; i < _cells.Count; i++)
         {
-            var cellGo = _cells[i];
+            var label = _cells[i];
             float pos = i * CellWidth - offset;
             // Cells more than 2.6 cell widths (884 px) from the centre are deactivated instead of
             // drawn behind the mask.
             bool visible = Mathf.Abs(pos) < CellWidth * 2.6f;
-            if (cellGo.gameObject.activeSelf != visible) cellGo.gameObject.SetActive(visible);
+            if (label.gameObject.activeSelf != visible) label.gameObject.SetActive(visible);
             if (!visible) continue;
 
             // Cells shrink by up to 20% and fade to 15% alpha as they move 1.7 cell widths (578
             // px) from the centre.
             float mid = Mathf.Clamp01(Mathf.Abs(pos) / (CellWidth * 1.7f));
-            cellGo.rectTransform.anchoredPosition = new Vector2(pos, 0f);
-            cellGo.rectTransform.localScale = Vector3.one * (1f - 0.2f * mid + (i == _reelWinner ? _punch * 0.12f : 0f));
+            label.rectTransform.anchoredPosition = new Vector2(pos, 0f);
+            label.rectTransform.localScale = Vector3.one * (1f - 0.2f * mid + (i == _reelWinner ? _punch * 0.12f : 0f));
             var colour = _landed && i == _reelWinner ? Ui.Amber : Ui.Text;
-            cellGo.color = Ui.WithAlpha(colour, 1f - mid * 0.85f);
+            label.color = Ui.WithAlpha(colour, 1f - mid * 0.85f);
         }
 
         // The punch decays after it is applied, so the landing frame shows the full 12%
