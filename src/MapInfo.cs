@@ -17,11 +17,10 @@ internal sealed class MapInfo
     public static string DisplayName(string levelName)
     {
         if (string.IsNullOrEmpty(levelName)) return "";
-        var key = levelName;
-        if (key == VoteLogic.RandomChoice) return "RANDOM";
+        if (levelName == VoteLogic.RandomChoice) return "RANDOM";
         // Pool levels go through the Level cache; other names are stripped once and memoised.
-        return VoteSession.TryGetPoolLevel(key, out var level) ? Get(level, key).Name
-            : Stripped.TryGetValue(key, out var name) ? name : Stripped[key] = Strip(key);
+        return VoteSession.TryGetPoolLevel(levelName, out var level) ? Get(level, levelName).Name
+            : Stripped.TryGetValue(levelName, out var name) ? name : Stripped[levelName] = Strip(levelName);
     }
 
     public static MapInfo Get(Level level) => Get(level, level.name);

@@ -188,7 +188,7 @@ internal sealed class NativeBoard : MonoBehaviour
         VoteSession.Candidates
             .Select(name => VoteSession.Pool.FirstOrDefault(l => l.name == name))
             .Where(l => l)
-            .Select(l => (l.name, (Level)l))
+            .Select(l => (l.name, l))
             .Prepend((VoteLogic.RandomChoice, (Level)null))
             .ToList();
 

@@ -169,7 +169,7 @@ internal static class Ui
             // with.
             if (!t.font || t.transform.IsChildOf(ours))
                 continue;
-            var rank = (bool)t.GetComponentInParent<HUDCanvas>() || t.GetComponentInParent<MenuPage>() ? 2 : 1;
+            var rank = t.GetComponentInParent<HUDCanvas>() || t.GetComponentInParent<MenuPage>() ? 2 : 1;
             // > not >=: of two pieces of text with the same rank, the first one found wins
             if (rank > bestRank)
             {

@@ -573,7 +573,7 @@ internal static class VoteSession
         // A map that left the paper takes its ballots with it. Random ballots always stay.
         foreach (int actor in Votes.Where(v => v.Value != VoteLogic.RandomChoice && !_candidates.Contains(v.Value)).Select(v => v.Key).ToList())
         {
-            Votes.Remove(actor); // a map gone off the paper takes its ballot with it
+            Votes.Remove(actor);
         }
         Broadcast();
     }
@@ -721,11 +721,10 @@ internal static class VoteSession
     }
 
     /// <summary>True when the game may go on; otherwise the action is held and resumed once the reveal is over.</summary>
-    private static bool HoldForReveal(System.Action resume)
+    private static bool HoldForReveal(Action resume)
     {
         // Only an open or revealing vote holds the game. Closed and Locked pass straight through.
-        Phase phase = Phase;
-        if (phase != Phase.Open && phase != Phase.Revealing)
+        if (Phase != Phase.Open && Phase != Phase.Revealing)
         {
             return true;
         }
